@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Rhino;
 using Rhino.Commands;
+using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.PlugIns;
 
