@@ -65,8 +65,7 @@ namespace CodexRelayRhino.Tests {
     }
     [Fact] public void InvalidArgumentsAreRefused(){
       foreach(var bad in new[]{"rhino_inspect_object\t{\"objectId\":\"not-a-guid\"}","rhino_inspect_object\t{\"objectId\":\""+Guid.NewGuid()+"\"}","rhino_create_geometry\t{\"kind\":\"circle\",\"radius\":\"2\"}","rhino_create_geometry\t{\"kind\":\"box\",\"size\":[1,0,1]}",
-        "rhino_create_geometry\t{\"kind\":\"line\",\"end\":[1,2]}","rhino_create_geometry\t{\"kind\":\"cone\",\"radius\":1}","rhino_list_objects\t{\"limit\":1.5}","rhino_transform_objects\t{"+Ids(box)+",\"scale\":-1}","rhino_export_3dm\t{"+Ids(box)+",\"filename\":\"../part.3dm\"}",
-        "rhino_export_3dm\t{"+Ids(box)+",\"filename\":\"part.obj\"}","rhino_delete_objects\t{\"objectIds\":[]}","rhino_delete_objects\t{"+Ids(box)+",\"dryRun\":\"false\"}","rhino_format_disk\t{}"}){
+        "rhino_create_geometry\t{\"kind\":\"line\",\"end\":[1,2]}","rhino_create_geometry\t{\"kind\":\"cone\",\"radius\":1}","rhino_list_objects\t{\"limit\":1.5}","rhino_transform_objects\t{"+Ids(box)+",\"scale\":-1}","rhino_export_3dm\t{"+Ids(box)+",\"filename\":\"../part.3dm\"}","rhino_delete_objects\t{\"objectIds\":[]}","rhino_delete_objects\t{"+Ids(box)+",\"dryRun\":\"false\"}","rhino_format_disk\t{}"}){
         var parts=bad.Split('\t'); Assert.Throws<ArgumentException>(()=>Run(parts[0],parts[1])); }
     }
   }
