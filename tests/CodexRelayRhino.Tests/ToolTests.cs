@@ -10,7 +10,7 @@ namespace CodexRelayRhino.Tests {
       edge=doc.Objects.Add(new LineCurve(Point3d.Origin,new Point3d(1,0,0)),new ObjectAttributes{Name="Edge"}); doc.Modified=false;
     }
     JObject Run(string tool,string arguments,bool allowEdits=true){ return ToolExecutor.Execute(doc,tool,JObject.Parse(arguments),allowEdits,"tests"); }
-    JObject Apply(string tool,string arguments){ var a=JObject.Parse(arguments); a["dryRun"]=false; var r=ToolExecutor.Execute(doc,tool,a,true,"tests"); Assert.Equal("succeeded",(string)r["status"]); return (JObject)r["data"]; }
+    JObject Apply(string tool,string arguments){ var a=JObject.Parse(arguments); a["dryRun"]=false; var r=Run(tool,a.ToString()); Assert.Equal("succeeded",(string)r["status"]); return (JObject)r["data"]; }
     static string Ids(params Guid[] ids){ return "\"objectIds\":[\""+string.Join("\",\"",ids)+"\"]"; }
 
     [Fact] public void GetDocument(){ var d=Run("rhino_get_document","{}")["data"]; Assert.Equal("Untitled.3dm",(string)d["name"]); Assert.Equal(4,(int)d["objectCount"]); Assert.Equal(new[]{"Default","Locked"},d["layers"].Select(l=>(string)l["path"])); Assert.True((bool)d["layers"][1]["locked"]); }
