@@ -1,6 +1,6 @@
 // Stand-in for the Codex Relay Windows client, the other end of the plug-in's named pipe (not in this repository): it serves the
-// pipe, challenges the plug-in to prove the shared local secret (HMAC-SHA256), sends the tool commands typed as JSON and prints
-// every message that comes back.
+// pipe, challenges the plug-in to prove the shared local secret (HMAC-SHA256), proves it back, sends the tool commands typed as
+// JSON and prints every message that comes back.
 using System; using System.Collections.Concurrent; using System.IO; using System.IO.Pipes; using System.Security.Cryptography; using System.Text; using System.Threading; using System.Threading.Tasks; using Newtonsoft.Json; using Newtonsoft.Json.Linq;
 namespace CodexRelay {
   public sealed class RelayPeer {
@@ -31,9 +31,10 @@ namespace CodexRelay {
             while((line=await reader.ReadLineAsync().ConfigureAwait(false))!=null){
               var message=JObject.Parse(line); var payload=(JObject)message["payload"];
               if((string)message["type"]=="plugin.authenticate"){
-                var instance=(JObject)payload["instance"]; string proof; using(var hmac=new HMACSHA256(secret))proof=Hex(hmac.ComputeHash(Encoding.UTF8.GetBytes(Protocol+"\n"+nonce+"\n"+(string)instance["editorInstanceId"])));
+                var instance=(JObject)payload["instance"]; var material=Protocol+"\n"+nonce+"\n"+(string)instance["editorInstanceId"]; string proof,clientProof;
+                using(var hmac=new HMACSHA256(secret)){ proof=Hex(hmac.ComputeHash(Encoding.UTF8.GetBytes(material))); clientProof=Hex(hmac.ComputeHash(Encoding.UTF8.GetBytes("client\n"+material))); }
                 if((string)payload["nonce"]!=nonce||(string)payload["proof"]!=proof){ Send("client.authentication_failed",new JObject()); Console.WriteLine("Authentication refused"); if(Messages!=null)Messages.Add(message); break; }
-                Instance=instance; Send("client.authenticated",new JObject()); Console.WriteLine("Authenticated: "+instance["projectName"]+", document "+instance["documentSerial"]+", capabilities "+instance["capabilities"].ToString(Formatting.None));
+                Instance=instance; Send("client.authenticated",new JObject{{"proof",clientProof}}); Console.WriteLine("Authenticated: "+instance["projectName"]+", document "+instance["documentSerial"]+", capabilities "+instance["capabilities"].ToString(Formatting.None));
               } else Console.WriteLine(line);
               if(Messages!=null)Messages.Add(message);
             }
@@ -48,7 +49,7 @@ namespace CodexRelay {
       lock(sendLock){ if(writer==null){ Console.WriteLine("Rhino is not connected"); return; } try{ writer.WriteLine(envelope.ToString(Formatting.None)); }catch(IOException){ writer=null; } }
     }
     public string Command(string toolName,JObject arguments,DateTimeOffset deadline,string commandId=null){
-      commandId=commandId??Guid.NewGuid().ToString(); Send("client.command",new JObject{{"commandId",commandId},{"toolName",toolName},{"arguments",arguments},{"deadline",deadline.ToString("o")}}); return commandId;
+      commandId=commandId??Guid.NewGuid().ToString(); Send("client.command",new JObject{{"commandId",commandId},{"toolName",toolName},{"arguments",arguments},{"deadline",deadline.UtcDateTime.ToString("o")}}); return commandId;
     }
     public void Cancel(string commandId){ Send("client.cancel",new JObject{{"commandId",commandId}}); }
     static void Main(){

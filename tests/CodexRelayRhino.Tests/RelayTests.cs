@@ -1,4 +1,4 @@
-using System; using System.Collections.Concurrent; using System.Text; using System.Threading; using CodexRelay; using Newtonsoft.Json.Linq; using Rhino; using Rhino.DocObjects; using Rhino.Geometry; using Xunit; using Environment = System.Environment;
+using System; using System.Collections.Concurrent; using System.IO; using System.IO.Pipes; using System.Text; using System.Threading; using CodexRelay; using Newtonsoft.Json.Linq; using Rhino; using Rhino.DocObjects; using Rhino.Geometry; using Xunit; using Environment = System.Environment;
 namespace CodexRelayRhino.Tests {
   public class RelayTests : IDisposable {
     const string Secret="relay-test-secret-0123456789abcdef"; readonly string pipe="codex-relay-test-"+Guid.NewGuid().ToString("N"); readonly CancellationTokenSource cancel=new CancellationTokenSource(); readonly RelayClient client; RelayPeer relay;
@@ -22,6 +22,18 @@ namespace CodexRelayRhino.Tests {
       Connect("another-secret-0123456789abcdefgh"); Assert.Null(relay.Instance); WaitFor(()=>client.Status.StartsWith("Disconnected"));
       relay.Command("rhino_get_document",new JObject(),DateTimeOffset.Now.AddMinutes(5)); for(int i=0;i<20;i++){ client.Tick(); Thread.Sleep(50); }
       JObject m; while(relay.Messages.TryTake(out m))Assert.Equal("plugin.authenticate",(string)m["type"]);
+    }
+    [Fact] public void PeerWithoutTheSecretCannotAuthenticate(){
+      using(var server=new NamedPipeServerStream(pipe,PipeDirection.InOut,1,PipeTransmissionMode.Byte,PipeOptions.Asynchronous)){
+        client.Start(); server.WaitForConnection(); var reader=new StreamReader(server); var writer=new StreamWriter(server){AutoFlush=true};
+        writer.WriteLine("{\"protocolVersion\":\""+RelayPeer.Protocol+"\",\"type\":\"client.challenge\",\"payload\":{\"nonce\":\"n\"}}"); reader.ReadLine();
+        writer.WriteLine("{\"protocolVersion\":\""+RelayPeer.Protocol+"\",\"type\":\"client.authenticated\",\"payload\":{\"proof\":\"guess\"}}"); WaitFor(()=>client.Status.StartsWith("Disconnected"));
+      }
+    }
+    [Fact] public void UtcDeadlineIsAcceptedInAnotherTimeZone(){
+      var zone=Environment.GetEnvironmentVariable("TZ"); Environment.SetEnvironmentVariable("TZ","America/New_York"); TimeZoneInfo.ClearCachedData();
+      try{ Connect(); Assert.True((bool)Ack("rhino_get_document")["accepted"]); Assert.Equal("succeeded",(string)Result()["status"]); }
+      finally{ Environment.SetEnvironmentVariable("TZ",zone); TimeZoneInfo.ClearCachedData(); }
     }
     [Fact] public void UnknownExpiredOrRepeatedCommandsAreNotAccepted(){
       Connect(); var first=Ack("rhino_get_document"); Assert.True((bool)first["accepted"]);
