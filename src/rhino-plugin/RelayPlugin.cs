@@ -38,7 +38,8 @@ namespace CodexRelayRhino {
  string documentPath=""; DateTime lastHeartbeat; internal volatile bool AllowEdits; string status="Stopped";
  internal string Status { get { return status+(AllowEdits?" / modeling allowed":" / read-only"); } }
  internal static string DataRoot { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"CodexRelayForRhino"); } }
- internal static string Hash(string value){using(var sha=SHA256.Create())return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(value))).Replace("-","").ToLowerInvariant();}
+ internal static string Hash(string value){using(var sha=SHA256.Create())return Hex(sha.ComputeHash(Encoding.UTF8.GetBytes(value)));}
+ static string Hex(byte[] bytes){return BitConverter.ToString(bytes).Replace("-","").ToLowerInvariant();}
  internal void Start(){ if(enabled||(connectionTask!=null&&!connectionTask.IsCompleted))return; enabled=true;AllowEdits=false;cancel=new CancellationTokenSource();RefreshDocument();var cancellation=cancel.Token; connectionTask=Task.Run(()=>ConnectLoop(cancellation)); }
  internal void Stop(){enabled=false;AllowEdits=false;authenticated=false;Interlocked.Increment(ref generation);if(cancel!=null)cancel.Cancel();lock(sendLock){if(pipe!=null)pipe.Dispose();writer=null;}JObject ignored;while(commands.TryDequeue(out ignored)){}cancelled.Clear();status="Stopped";}
  public void Dispose(){Stop();}
@@ -72,7 +73,7 @@ namespace CodexRelayRhino {
  if(type=="client.challenge")
  {
   var nonce=(string)payload["nonce"];if(nonce==null||!Regex.IsMatch(nonce,"^[a-zA-Z0-9_.:-]{1,128}$"))throw new IOException("Invalid nonce");
-  var snapshot=(JObject)instance.DeepClone();string material=Protocol+"\n"+nonce+"\n"+(string)snapshot["editorInstanceId"];string proof;using(var hmac=new HMACSHA256(secret)){proof=BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(material))).Replace("-","").ToLowerInvariant();clientProof=BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes("client\n"+material))).Replace("-","").ToLowerInvariant();}
+  var snapshot=(JObject)instance.DeepClone();string material=Protocol+"\n"+nonce+"\n"+(string)snapshot["editorInstanceId"];string proof;using(var hmac=new HMACSHA256(secret)){proof=Hex(hmac.ComputeHash(Encoding.UTF8.GetBytes(material)));clientProof=Hex(hmac.ComputeHash(Encoding.UTF8.GetBytes("client\n"+material)));}
   authenticatedGeneration=Interlocked.Read(ref generation);authenticatedDocumentSerial=(uint)snapshot["documentSerial"];
   Send("plugin.authenticate",new JObject{{"nonce",nonce},{"instance",snapshot},{"proof",proof}});return;
  }
